@@ -509,9 +509,8 @@ Switches:
                         var doubleVal = 0.0d;
 
                         // The invariant culture is tried first, so "1.5" reads as 1.5. Only when
-                        // that fails does de-DE get a turn, so "1,5" also reads as 1.5. A value
-                        // like "1,234" already parses under the invariant culture as 1234,
-                        // thousands separator included, and never reaches de-DE.
+                        // that fails does de-DE get a turn, so "1,5" also reads as 1.5. NumberStyles.Float
+                        // allows no thousands separator, so "1,234" also reaches de-DE and reads as 1.234.
                         if(Double.TryParse(lineEntry, NumberStyles.Float, CultureInfo.InvariantCulture, out doubleVal)
                            ||
                            Double.TryParse(lineEntry, NumberStyles.Float, CultureInfo.GetCultureInfo("de-DE"), out doubleVal))
