@@ -61,7 +61,7 @@ int SetConsoleTextAttribute(void *hConsoleOutput, unsigned short wAttributes)
     } else {
         int length = snprintf(sequence, sizeof sequence, "\033[0;%d",
                               ((wAttributes & 0x08) ? 90 : 30) + ansi_colour(wAttributes & 0x07));
-        if (wAttributes & 0x70)
+        if (wAttributes & 0xF0)
             length += snprintf(sequence + length, sizeof sequence - length, ";%d",
                                ((wAttributes & 0x80) ? 100 : 40) + ansi_colour((wAttributes >> 4) & 0x07));
         snprintf(sequence + length, sizeof sequence - length, "m");
