@@ -407,9 +407,9 @@ Switches:
             try
             {
                 // make sure the source is of the correct type
-                var SourceType = Path.GetExtension(SourcePath);
+                var SourceType = Path.GetExtension(SourcePath).ToLowerInvariant();
 
-                // The extension comparison is case-sensitive, so ".DAT" is rejected.
+                // The extension comparison ignores case, so ".DAT" is accepted too.
                 if (SourceType != ".dat" && SourceType != ".iqdat")
                 {
                     IOUtil.WriteLine(String.Format("Source file {0} must be a .dat or .iqdat file.", SourcePath), MessageType.FAIL);
@@ -426,8 +426,8 @@ Switches:
                 var DestinationType = Path.GetExtension(DestinationPath);
 
                 // A destination with no extension is allowed and gets ".xlsx" added below. Any
-                // other extension is rejected.
-                if (String.IsNullOrEmpty(DestinationType) == false && DestinationType != ".xlsx")
+                // other extension is rejected. Case is ignored, so ".XLSX" is accepted too.
+                if (String.IsNullOrEmpty(DestinationType) == false && String.Equals(DestinationType, ".xlsx", StringComparison.OrdinalIgnoreCase) == false)
                 {
                     IOUtil.WriteLine(String.Format("Destinatio path {0} has invalid extension {1}.", DestinationPath, DestinationType), MessageType.FAIL);
                     return false;
