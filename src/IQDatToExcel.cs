@@ -52,7 +52,7 @@ namespace IQDatToExcel
                 // The console colour is captured only on the first colour change. Every later
                 // WriteLine restores to that value. If the query fails it stays Unknown (0), so it
                 // is tried again next time and no restore happens.
-                if (OriginalAttributes == 0) {
+                if (OriginalAttributes == CharacterAttributes.Unknown) {
                     OriginalAttributes = GetForeGroundColour(hConsole);
                 }
 
@@ -121,7 +121,7 @@ namespace IQDatToExcel
 
             // Restoring only when the original colour is known avoids setting the text to
             // attribute 0, which would be black on black.
-            if (OriginalAttributes != 0) {
+            if (OriginalAttributes != CharacterAttributes.Unknown) {
                 SetForeGroundColour(OriginalAttributes);
             }
         }
