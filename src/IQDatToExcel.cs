@@ -62,14 +62,14 @@ namespace IQDatToExcel
             return false;
         }
 
-        static CharacterAttributes GetForeGroundColour(IntPtr nConsole)
+        static CharacterAttributes GetForeGroundColour(IntPtr hConsole)
         {
             CONSOLE_SCREEN_BUFFER_INFO info = new CONSOLE_SCREEN_BUFFER_INFO();
             CharacterAttributes attributes = CharacterAttributes.Unknown;
 
             // When GetConsoleScreenBufferInfo fails, Unknown is returned, and the caller treats
             // that as "no original colour known".
-            if (GetConsoleScreenBufferInfo(nConsole, ref info)) {
+            if (GetConsoleScreenBufferInfo(hConsole, ref info)) {
                 attributes = info.wAttributes;
             }
 
