@@ -76,28 +76,28 @@ namespace IQDatToExcel
             return attributes;
         }    
 
-        public static void WriteLine(string value, MessageType MessageType)
+        public static void WriteLine(string value, MessageType messageType)
         {
             string text = null;
             CharacterAttributes characterAttributes = CharacterAttributes.Unknown;
 
-            switch(MessageType) 
+            switch(messageType) 
             {
                 case MessageType.EXCEPTION:
                 case MessageType.WARNING:
                     // Warnings and exceptions share one colour, red plus green at high intensity,
                     // and are prefixed with the enum name, as in "WARNING: ".
-                    text = MessageType.ToString("G") + ": " + value;
+                    text = messageType.ToString("G") + ": " + value;
                     characterAttributes = CharacterAttributes.FOREGROUND_GREEN | CharacterAttributes.FOREGROUND_RED | CharacterAttributes.FOREGROUND_INTENSITY;
                     break;
 
                 case MessageType.FAIL:
-                    text = MessageType.ToString("G") + ": " + value;
+                    text = messageType.ToString("G") + ": " + value;
                     characterAttributes = CharacterAttributes.FOREGROUND_RED | CharacterAttributes.FOREGROUND_INTENSITY;
                     break;
                     
                 case MessageType.PASS:
-                    text = MessageType.ToString("G") + ": " + value;
+                    text = messageType.ToString("G") + ": " + value;
                     characterAttributes = CharacterAttributes.FOREGROUND_GREEN | CharacterAttributes.FOREGROUND_INTENSITY;
                     break;
 
@@ -112,7 +112,7 @@ namespace IQDatToExcel
 
             // Failures and exceptions go to standard error, and everything else goes to standard
             // output, so the pass/fail text can be redirected separately.
-            if (MessageType == MessageType.FAIL || MessageType == MessageType.EXCEPTION) {
+            if (messageType == MessageType.FAIL || messageType == MessageType.EXCEPTION) {
                 Console.Error.WriteLine(text);
             }
             else {
